@@ -1,3 +1,4 @@
+using System.IO;
 using NAudio.Dsp;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;

@@ -1,3 +1,4 @@
+using System.IO;
 using NAudio.Lame;
 using NAudio.Wave;
 
