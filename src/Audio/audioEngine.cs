@@ -114,7 +114,8 @@ public sealed class AudioEngine : IDisposable
     {
         // Kayit.Baslat is called first so the file exists before any samples arrive.
         var dosya = Kayit.Baslat(klasor, bitrate);
-        // Calling this twice subscribes Yaz twice and every block would be written twice.
+        // Unsubscribed first, so a second call never writes every block twice.
+        _tap.YayinOrnekleri -= Kayit.Yaz;
         _tap.YayinOrnekleri += Kayit.Yaz;
         return dosya;
     }
