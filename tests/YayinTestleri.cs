@@ -11,22 +11,28 @@ public class YayinTestleri : IDisposable
 {
     readonly TcpListener _dinle = new(IPAddress.Loopback, 0);
     readonly List<string> _log = new();
+    readonly string _dir = Klasor();
 
     public YayinTestleri() => _dinle.Start();
-    public void Dispose() => _dinle.Stop();
+    public void Dispose() { _dinle.Stop(); Directory.Delete(_dir, true); }
 
-    Yayinci Yeni(string tip) => Yeni(new YayinAyari
+    Yayinci Yeni(string tip)
     {
-        Tip = tip, Host = "127.0.0.1", Port = ((IPEndPoint)_dinle.LocalEndpoint).Port,
-        Mount = "canli", Sifre = "gizli"
-    });
-
-    Yayinci Yeni(YayinAyari ay)
-    {
-        var y = new Yayinci(ay);
+        var y = new Yayinci(new YayinAyari
+        {
+            Tip = tip, Host = "127.0.0.1", Port = ((IPEndPoint)_dinle.LocalEndpoint).Port,
+            Mount = "canli", Sifre = "gizli"
+        });
         y.Log += s => { lock (_log) _log.Add(s); };
         return y;
     }
+
+    /// <summary>Accepts one connection and plays the server's side of it on another thread.</summary>
+    Task<T> Sunucu<T>(Func<NetworkStream, T> taraf) => Task.Run(() =>
+    {
+        using var c = _dinle.AcceptTcpClient();
+        return taraf(c.GetStream());
+    });
 
     /// <summary>Reads until the text received so far ends with son.</summary>
     static string Oku(NetworkStream s, string son)
@@ -46,10 +52,8 @@ public class YayinTestleri : IDisposable
     [Fact]
     public async Task Icecast_SourceIstegiVeMp3Akisi()
     {
-        var sunucu = Task.Run(() =>
+        var sunucu = Sunucu(s =>
         {
-            using var c = _dinle.AcceptTcpClient();
-            var s = c.GetStream();
             var istek = Oku(s, "\r\n\r\n");
             Yaz(s, "HTTP/1.0 200 OK\r\n\r\n");
             var mp3 = new byte[4096];
@@ -58,7 +62,7 @@ public class YayinTestleri : IDisposable
             return (istek, mp3[..n]);
         });
         using var eng = new AudioEngine();
-        eng.DeckA.Yukle(Wav(Path.Combine(Klasor(), "a.wav"), 440, 2));
+        eng.DeckA.Yukle(Wav(Path.Combine(_dir, "a.wav"), 440, 2));
         eng.DeckA.Cal();
         var y = Yeni("Icecast");
 
@@ -82,13 +86,11 @@ public class YayinTestleri : IDisposable
     [Fact]
     public async Task Icecast_401deBaslatYanlisDonerVeLoglar()
     {
-        var sunucu = Task.Run(() =>
+        var sunucu = Sunucu(s =>
         {
-            using var c = _dinle.AcceptTcpClient();
-            var s = c.GetStream();
             Oku(s, "\r\n\r\n");
             Yaz(s, "HTTP/1.0 401 Unauthorized\r\n\r\n");
-            Oku(s, "\0");
+            return Oku(s, "\0");
         });
         var y = Yeni("Icecast");
 
@@ -101,10 +103,8 @@ public class YayinTestleri : IDisposable
     [Fact]
     public async Task Shoutcast_OnceSifreOkdenSonraIcyBasliklari()
     {
-        var sunucu = Task.Run(() =>
+        var sunucu = Sunucu(s =>
         {
-            using var c = _dinle.AcceptTcpClient();
-            var s = c.GetStream();
             var sifre = Oku(s, "\r\n");
             Yaz(s, "OK2\r\nicy-caps:11\r\n\r\n");
             return (sifre, Oku(s, "\r\n\r\n"));
@@ -123,11 +123,7 @@ public class YayinTestleri : IDisposable
     [Fact]
     public void Shoutcast_YanitYoksaBaslatYanlisDoner()
     {
-        var sunucu = Task.Run(() =>
-        {
-            using var c = _dinle.AcceptTcpClient();
-            Oku(c.GetStream(), "\r\n");
-        });
+        var sunucu = Sunucu(s => Oku(s, "\r\n"));
         var y = Yeni("SHOUTcast");
 
         Assert.False(y.Baslat());
