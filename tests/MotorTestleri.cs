@@ -25,6 +25,8 @@ public class MotorTestleri : IDisposable
         Assert.InRange(Tepe(b), 0.45f, 0.55f);
         Assert.InRange(Frekans(b), 430, 450);
         Assert.InRange(d.Konum.TotalSeconds, 0.19, 0.21);
+        // Açılamayan dosya çalan parçayı bozmaz: deck sonuna kadar çalar.
+        Assert.Throws<FileNotFoundException>(() => d.Yukle(Path.Combine(_dir, "yok.wav")));
 
         Cek(_eng.Yayin, 0.4);
         Assert.False(d.Caliyor);
@@ -101,6 +103,7 @@ public class MotorTestleri : IDisposable
         _eng.Jingle.Bitti += () => bitti++;
         _eng.Jingle.Cal(Wav(Path.Combine(_dir, "j.wav"), 880, 0.2));
         Assert.InRange(Frekans(Cek(_eng.Yayin, 0.1)), 870, 890);
+        Assert.Throws<FileNotFoundException>(() => _eng.Jingle.Cal(Path.Combine(_dir, "yok.wav")));
 
         Cek(_eng.Yayin, 0.2);
         Assert.False(_eng.Jingle.Caliyor);

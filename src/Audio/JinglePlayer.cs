@@ -21,9 +21,11 @@ public sealed class JinglePlayer : ISampleProvider
     {
         lock (_kilit)
         {
-            // A new jingle replaces the one playing; jingles never overlap.
+            // A new jingle replaces the one playing; jingles never overlap. It is opened first, so
+            // one that cannot be read leaves the playing jingle as it was.
+            var yeni = new AudioFileReader(yol);
             _reader?.Dispose();
-            _reader = new AudioFileReader(yol);
+            _reader = yeni;
             ISampleProvider s = _reader;
             if (s.WaveFormat.Channels == 1) s = new NAudio.Wave.SampleProviders.MonoToStereoSampleProvider(s);
             // Hard-coded 44100 must match Deck.Format or the mixer will reject the input.

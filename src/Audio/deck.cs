@@ -42,8 +42,10 @@ public sealed class Deck : ISampleProvider
     {
         lock (_kilit)
         {
+            // The new file is opened first, so one that cannot be read leaves the deck as it was.
+            var yeni = new AudioFileReader(yol);
             _reader?.Dispose();
-            _reader = new AudioFileReader(yol);
+            _reader = yeni;
             ISampleProvider s = _reader;
             // Mono is doubled before resampling so the resampler always receives stereo.
             if (s.WaveFormat.Channels == 1) s = new MonoToStereoSampleProvider(s);
