@@ -183,7 +183,7 @@ public partial class MainWindow : Window
     {
         if (_yayinci != null) return;
         _ayar.Sifre = YayinSifre.Password;
-        // Kapat kuyruğu kapattığından her başlatmada yeni bir Yayinci kurulur.
+        // Her başlatmada yeni bir Yayinci kurulur: bağlanırken durdurulan eskisi aşağıda kapanır.
         var y = _yayinci = new Yayinci(_ayar);
         y.Log += m => Dispatcher.BeginInvoke(() => _yayinLog.Add(m));
         // Baslat bağlanırken bekler: UI iş parçacığının dışında çalışır.

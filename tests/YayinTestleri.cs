@@ -84,7 +84,7 @@ public class YayinTestleri : IDisposable
     }
 
     [Fact]
-    public async Task Icecast_401deBaslatYanlisDonerVeLoglar()
+    public async Task Icecast_401deBaslatYanlisDonerYenidenBaslatincaAkitir()
     {
         var sunucu = Sunucu(s =>
         {
@@ -98,6 +98,18 @@ public class YayinTestleri : IDisposable
         Assert.False(y.Yayinda);
         Assert.Contains("Icecast reddetti: HTTP/1.0 401 Unauthorized", _log);
         await sunucu.WaitAsync(TimeSpan.FromSeconds(10));
+
+        // Aynı Yayinci yeniden bağlanınca MP3 akıtır.
+        var ikinci = Sunucu(s =>
+        {
+            Oku(s, "\r\n\r\n");
+            Yaz(s, "HTTP/1.0 200 OK\r\n\r\n");
+            return s.ReadByte();
+        });
+        Assert.True(y.Baslat());
+        y.OrnekGonder(new float[44100], 44100);
+        Assert.Equal(0xFF, await ikinci.WaitAsync(TimeSpan.FromSeconds(10)));
+        y.Durdur();
     }
 
     [Fact]

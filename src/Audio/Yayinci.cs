@@ -26,7 +26,7 @@ public sealed class Yayinci : IDisposable
     /// Bounded to 400 MP3 blocks; when full, the encoder's writer blocks, which backs pressure up
     /// to OrnekGonder.
     /// </summary>
-    readonly BlockingCollection<byte[]> _kuyruk = new(400);
+    BlockingCollection<byte[]> _kuyruk = new(400);
     TcpClient? _cli;
     NetworkStream? _net;
     LameMP3FileWriter? _mp3;
@@ -50,6 +50,8 @@ public sealed class Yayinci : IDisposable
                        ? ElSikismaShoutcast() : ElSikismaIcecast();
             if (!tamam) { Kapat(); return false; }
 
+            // Kapat completes the queue, so each start gets a new one.
+            _kuyruk = new(400);
             _mp3 = new LameMP3FileWriter(new GonderAkis(_kuyruk),
                 new WaveFormat(44100, 16, 2), _ay.Bitrate);
             _calisiyor = true;
