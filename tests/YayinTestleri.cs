@@ -84,7 +84,7 @@ public class YayinTestleri : IDisposable
     }
 
     [Fact]
-    public async Task Icecast_401deBaslatYanlisDonerYenidenBaslatincaAkitir()
+    public async Task Icecast_401deBaslatYanlisDonerVeLoglar()
     {
         var sunucu = Sunucu(s =>
         {
@@ -98,18 +98,30 @@ public class YayinTestleri : IDisposable
         Assert.False(y.Yayinda);
         Assert.Contains("Icecast reddetti: HTTP/1.0 401 Unauthorized", _log);
         await sunucu.WaitAsync(TimeSpan.FromSeconds(10));
+    }
 
-        // Aynı Yayinci yeniden bağlanınca MP3 akıtır.
-        var ikinci = Sunucu(s =>
+    [Fact]
+    public async Task Icecast_YazilirkenDurdurulurYenidenBaslatincaAkitir()
+    {
+        var y = Yeni("Icecast");
+        for (var tur = 0; tur < 10; tur++)
         {
-            Oku(s, "\r\n\r\n");
-            Yaz(s, "HTTP/1.0 200 OK\r\n\r\n");
-            return s.ReadByte();
-        });
-        Assert.True(y.Baslat());
-        y.OrnekGonder(new float[44100], 44100);
-        Assert.Equal(0xFF, await ikinci.WaitAsync(TimeSpan.FromSeconds(10)));
-        y.Durdur();
+            var sunucu = Sunucu(s =>
+            {
+                Oku(s, "\r\n\r\n");
+                Yaz(s, "HTTP/1.0 200 OK\r\n\r\n");
+                var m = new MemoryStream();
+                s.CopyTo(m);
+                return m.Length;
+            });
+            Assert.True(y.Baslat());
+            // Ses iş parçacığı gibi durmadan yazar; Durdur kodlayıcıyı yazarken kapatır.
+            var yazar = Task.Run(() => { while (y.Yayinda) y.OrnekGonder(new float[4410], 4410); });
+            await Task.Delay(20);
+            y.Durdur();
+            await yazar;
+            Assert.True(await sunucu.WaitAsync(TimeSpan.FromSeconds(10)) > 0);
+        }
     }
 
     [Fact]

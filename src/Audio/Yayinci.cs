@@ -22,6 +22,7 @@ public sealed class YayinAyari
 public sealed class Yayinci : IDisposable
 {
     readonly YayinAyari _ay;
+    readonly object _kilit = new();
     /// <summary>
     /// Bounded to 400 MP3 blocks; when full, the encoder's writer blocks, which backs pressure up
     /// to OrnekGonder.
@@ -139,7 +140,8 @@ public sealed class Yayinci : IDisposable
             pcm[i * 2] = (byte)(s & 0xFF); pcm[i * 2 + 1] = (byte)((s >> 8) & 0xFF);
         }
         // Encoder errors are swallowed so the audio thread is not interrupted by a dropped stream.
-        try { _mp3.Write(pcm, 0, pcm.Length); } catch { }
+        // The lock keeps Kapat from freeing the encoder in the middle of a write.
+        try { lock (_kilit) _mp3?.Write(pcm, 0, pcm.Length); } catch { }
     }
 
     void GonderDongu()
@@ -168,9 +170,11 @@ public sealed class Yayinci : IDisposable
     {
         _calisiyor = false;
         try { _kuyruk.CompleteAdding(); } catch { }
-        try { _mp3?.Dispose(); } catch { }
+        lock (_kilit) try { _mp3?.Dispose(); } catch { }
         try { _net?.Dispose(); } catch { }
         try { _cli?.Dispose(); } catch { }
+        // The sender is released by now; waiting for it keeps it off the next Baslat's stream.
+        _gonderici?.Join();
         _mp3 = null; _net = null; _cli = null;
     }
 
