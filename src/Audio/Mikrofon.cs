@@ -94,8 +94,9 @@ public sealed class Mikrofon : ISampleProvider
         if (Rnnoise && _rnn != null)
         {
             // The denoiser may return fewer samples than it was given; on error the input passes
-            // through unchanged.
-            try { n = _rnn.Denoise(_fl.AsSpan(0, adet)); }
+            // through unchanged. It runs under the lock, so Ac and Kapat cannot dispose it mid-call;
+            // once it is gone, the input passes through too.
+            try { lock (_kilit) n = _rnn?.Denoise(_fl.AsSpan(0, adet)) ?? adet; }
             catch { n = adet; }
             if (n <= 0) return;
         }
