@@ -54,8 +54,9 @@ public sealed class Kayitci : IDisposable
                 b[i * 2] = (byte)(s & 0xFF);
                 b[i * 2 + 1] = (byte)((s >> 8) & 0xFF);
             }
-            // Encoder errors are swallowed so a disk problem never interrupts the audio thread.
-            try { _mp3.Write(b, 0, b.Length); } catch { }
+            // A failed write (a full disk) ends the recording here instead of interrupting the
+            // audio thread; the file is closed and a later Durdur returns null.
+            try { _mp3.Write(b, 0, b.Length); } catch { Durdur(); }
         }
     }
 
