@@ -42,8 +42,8 @@ public sealed class MikMonitor : IDisposable
                 _vol = new VolumeSampleProvider(s) { Volume = Volume };
                 // Shared mode with a 25 ms latency; this path always uses the default device and
                 // ignores aygitNo.
-                // Stored before Init, so the catch below disposes it when Init or Play throws.
                 var wasapi = new WasapiOut(aygit, AudioClientShareMode.Shared, true, 25);
+                // Stored before Init, so the catch below disposes it when Init or Play throws.
                 _cikis = wasapi;
                 wasapi.Init(_vol);
                 wasapi.Play();
