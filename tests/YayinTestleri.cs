@@ -106,21 +106,24 @@ public class YayinTestleri : IDisposable
         var y = Yeni("Icecast");
         for (var tur = 0; tur < 10; tur++)
         {
+            var geldi = new TaskCompletionSource<int>();
             var sunucu = Sunucu(s =>
             {
                 Oku(s, "\r\n\r\n");
                 Yaz(s, "HTTP/1.0 200 OK\r\n\r\n");
-                var m = new MemoryStream();
-                s.CopyTo(m);
-                return m.Length;
+                geldi.SetResult(s.ReadByte());
+                s.CopyTo(Stream.Null);
+                return 0;
             });
             Assert.True(y.Baslat());
             // Ses iş parçacığı gibi durmadan yazar; Durdur kodlayıcıyı yazarken kapatır.
             var yazar = Task.Run(() => { while (y.Yayinda) y.OrnekGonder(new float[4410], 4410); });
+            Assert.Equal(0xFF, await geldi.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             await Task.Delay(20);
+            Assert.True(y.Yayinda);
             y.Durdur();
             await yazar;
-            Assert.True(await sunucu.WaitAsync(TimeSpan.FromSeconds(10)) > 0);
+            await sunucu.WaitAsync(TimeSpan.FromSeconds(10));
         }
     }
 
