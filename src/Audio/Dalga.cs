@@ -12,11 +12,11 @@ public static class Dalga
             using var r = new AudioFileReader(yol);
             // Length is in bytes of float samples across all channels, so the slices count
             // interleaved samples, not frames.
-            var noktaBasi = Math.Max(1L, r.Length / sizeof(float)); // AudioFileReader float veriyor
+            var ornekSayisi = Math.Max(1L, r.Length / sizeof(float)); // AudioFileReader float veriyor
             // Files shorter than n samples get one sample per slice, and the trailing slices stay
             // zero.
-            var parcaBasi = Math.Max(1L, noktaBasi / n);
-            var poi = new float[n];
+            var parcaBasi = Math.Max(1L, ornekSayisi / n);
+            var tepeler = new float[n];
             const int BATCH = 16384;
             var tampon = new float[BATCH];
             long sira = 0;
@@ -30,20 +30,20 @@ public static class Dalga
                     // overflowing the array.
                     if (idx >= n) idx = n - 1;
                     var peak = Math.Abs(tampon[i]);
-                    if (peak > poi[idx]) poi[idx] = peak;
+                    if (peak > tepeler[idx]) tepeler[idx] = peak;
                     sira++;
                 }
             }
             var maks = 0f;
-            foreach (var p in poi)
+            foreach (var p in tepeler)
                 if (p > maks) maks = p;
             // A fully silent file is returned as all zeros rather than divided by zero.
             if (maks > 0f)
             {
                 for (var i = 0; i < n; i++)
-                    poi[i] /= maks;
+                    tepeler[i] /= maks;
             }
-            return poi;
+            return tepeler;
         }
         catch { return Array.Empty<float>(); }
     }

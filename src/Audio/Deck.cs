@@ -145,7 +145,7 @@ public sealed class Deck : ISampleProvider
         // Returns all zeros while stopped, even if the ring still holds audio.
         if (!Caliyor) return sonuc;
 
-        var karmaik = new Complex[Fft];
+        var karmasik = new Complex[Fft];
         lock (_kilit)
         {
             for (var i = 0; i < Fft; i++)
@@ -153,11 +153,11 @@ public sealed class Deck : ISampleProvider
                 // Starting at the write position reads the ring from oldest to newest sample.
                 var j = (_ringPos + i) % Fft;
                 var w = 0.5f * (1f - (float)Math.Cos(2.0 * Math.PI * i / (Fft - 1)));
-                karmaik[i].X = _ring[j] * w;
-                karmaik[i].Y = 0f;
+                karmasik[i].X = _ring[j] * w;
+                karmasik[i].Y = 0f;
             }
         }
-        FastFourierTransform.FFT(true, (int)Math.Log2(Fft), karmaik);
+        FastFourierTransform.FFT(true, (int)Math.Log2(Fft), karmasik);
 
         const int yari = Fft / 2;
         for (var k = 0; k < bins; k++)
@@ -173,7 +173,7 @@ public sealed class Deck : ISampleProvider
             for (var i = a; i < b; i++)
             {
                 // Only the first 512 bins are used; the upper half mirrors them for real input.
-                var m = (float)Math.Sqrt(karmaik[i].X * karmaik[i].X + karmaik[i].Y * karmaik[i].Y);
+                var m = (float)Math.Sqrt(karmasik[i].X * karmasik[i].X + karmasik[i].Y * karmasik[i].Y);
                 if (m > tepe) tepe = m;
             }
             sonuc[k] = tepe;

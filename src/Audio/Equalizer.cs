@@ -64,11 +64,11 @@ public sealed class Equalizer : ISampleProvider
                 // Interleaved samples: channel is the index modulo channel count, each with its
                 // own filter chain.
                 var ch = i % _kanal;
-                var da = buffer[offset + i];
-                da = _filtre[ch, 0].Transform(da);
-                da = _filtre[ch, 1].Transform(da);
-                da = _filtre[ch, 2].Transform(da);
-                buffer[offset + i] = da;
+                var ornek = buffer[offset + i];
+                ornek = _filtre[ch, 0].Transform(ornek);
+                ornek = _filtre[ch, 1].Transform(ornek);
+                ornek = _filtre[ch, 2].Transform(ornek);
+                buffer[offset + i] = ornek;
             }
         }
         return n;
