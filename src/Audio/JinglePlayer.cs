@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace MeltaVo.Audio;
 
@@ -27,10 +28,10 @@ public sealed class JinglePlayer : ISampleProvider
             _reader?.Dispose();
             _reader = yeni;
             ISampleProvider s = _reader;
-            if (s.WaveFormat.Channels == 1) s = new NAudio.Wave.SampleProviders.MonoToStereoSampleProvider(s);
-            // Hard-coded 44100 must match Deck.Format or the mixer will reject the input.
-            if (s.WaveFormat.SampleRate != 44100)
-                s = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(s, 44100);
+            if (s.WaveFormat.Channels == 1) s = new MonoToStereoSampleProvider(s);
+            // Converted to Deck.Format's rate, or the mixer will reject the input.
+            if (s.WaveFormat.SampleRate != Deck.Format.SampleRate)
+                s = new WdlResamplingSampleProvider(s, Deck.Format.SampleRate);
             _kaynak = s;
             Caliyor = true;
         }

@@ -35,9 +35,8 @@ public sealed class MikMonitor : IDisposable
                 var hedefHiz = aygit.AudioClient.MixFormat.SampleRate;
                 // Mic input is doubled to stereo for the output device.
                 ISampleProvider s = new MonoToStereoSampleProvider(_tampon.ToSampleProvider());
-                // Resampling is skipped only at 48 kHz, which assumes the mic input format runs at
-                // that rate.
-                if (hedefHiz != 48000)
+                // Resampling is skipped only when the device runs at the mic input format's rate.
+                if (hedefHiz != Mikrofon.GirisFormat.SampleRate)
                     s = new WdlResamplingSampleProvider(s, hedefHiz);
                 _vol = new VolumeSampleProvider(s) { Volume = Volume };
                 // Shared mode with a 25 ms latency; this path always uses the default device and

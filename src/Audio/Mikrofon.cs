@@ -12,8 +12,8 @@ public sealed class Mikrofon : ISampleProvider
     WaveInEvent? _giris;
     BufferedWaveProvider? _tampon;
     ISampleProvider? _cikis;
-    public SesIsleyici Isleyici { get; } = new(48000);
-    public NAudio.Wave.WaveFormat WaveFormat => Deck.Format;
+    public SesIsleyici Isleyici { get; } = new(GirisFormat.SampleRate);
+    public WaveFormat WaveFormat => Deck.Format;
     public float Seviye { get; private set; }
     public bool Acik { get; private set; }
 
@@ -62,7 +62,7 @@ public sealed class Mikrofon : ISampleProvider
             _giris.DataAvailable += VeriGeldi;
             // Resampling happens after processing, so the noise suppression and SesIsleyici always
             // run at the 48 kHz they were built for.
-            _cikis = new WdlResamplingSampleProvider(_tampon.ToSampleProvider(), 44100)
+            _cikis = new WdlResamplingSampleProvider(_tampon.ToSampleProvider(), Deck.Format.SampleRate)
                        .ToStereo();
             _giris.StartRecording();
             Acik = true;
